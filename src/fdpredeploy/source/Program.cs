@@ -190,7 +190,7 @@ namespace fdpredeploy
             try
             {
                 logIt("doPreDeploy++",false,false);
-                string xmlPath = Path.Combine(homePath,@"hydra\predeploy.xml");
+                string xmlPath = Path.Combine(homePath, "hydra", "predeploy.xml");
                 logIt(string.Format("start parse xml: {0}",xmlPath),false,false);
                 if (File.Exists(xmlPath))
                 {
