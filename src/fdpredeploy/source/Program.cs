@@ -195,7 +195,7 @@ namespace fdpredeploy
                 if (File.Exists(xmlPath))
                 {
                     XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.Load((xmlPath));
+                    xmlDoc.Load(xmlPath);
                     if (xmlDoc.DocumentElement != null)
                     {
                         //  parse node <runExe>
